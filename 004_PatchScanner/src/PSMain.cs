@@ -1835,7 +1835,7 @@ namespace PatchScanner
                     fileVersionPrependRegSz.Compare(patchloggerfile, level, ref arresult);
                     break;
                 case "FileSize":
-                    var fileSize = new FileVersion(xnode);
+                    var fileSize = new FileSize(xnode);
                     fileSize.Compare(patchloggerfile, level, ref arresult);
                     break;
                 case "FileVersionEx":
@@ -2209,16 +2209,18 @@ namespace PatchScanner
 
 
                 case "MsiPatchInstalled":
-                    // These MSI patch rules are always counted as satisfied.
-                    arresult.AppRuleResult.Add(1);
+                    var msiPatchInstalled = new MsiPatchInstalled(xnode);
+                    msiPatchInstalled.GetResult(patchloggerfile, level, ref arresult);
                     break;
 
                 case "MsiPatchInstallable":
-                    arresult.AppRuleResult.Add(1);
+                    var msiPatchInstallable = new MsiPatchInstallable(xnode);
+                    msiPatchInstallable.GetResult(patchloggerfile, level, ref arresult);
                     break;
 
                 case "MsiPatchSuperseded":
-                    arresult.AppRuleResult.Add(1);
+                    var msiPatchSuperseded = new MsiPatchSuperseded(xnode);
+                    msiPatchSuperseded.GetResult(patchloggerfile, level, ref arresult);
                     break;
 
                 case "MsiApplicationInstalled":

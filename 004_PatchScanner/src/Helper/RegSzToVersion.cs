@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Win32;
-using PatchScanner.Models;
 using PatchScanner.Helper;
 using System.Xml;
 

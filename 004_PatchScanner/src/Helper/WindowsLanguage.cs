@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using PatchScanner.Models;
 using PatchScanner.Helper;
 using System.Xml;
 
