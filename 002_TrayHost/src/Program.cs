@@ -8,6 +8,7 @@ using System.ServiceModel.Web;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using System.Security.Principal;
+using ValneBex;
 
 namespace TrayHost
 {
