@@ -25,6 +25,52 @@ namespace PatchScanner.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Directory.CreateDirectory(DataDir);
+            // What systeminfo, WMI and the licensing API say of this machine.
+            Environment.SetEnvironmentVariable("WINSTUB_STATE", Path.Combine(Root, "winstub"));
+            Environment.SetEnvironmentVariable("LANG", "de_DE.UTF-8");
+            Environment.SetEnvironmentVariable("WINSTUB_WMI", Path.Combine(Root, "wmi.xml"));
+            File.WriteAllText(Path.Combine(Root, "wmi.xml"), @"<repository>
+  <namespace name='root\cimv2'>
+    <instance class='Win32_OperatingSystem'>
+      <property name='Caption'>Test Windows Server</property>
+      <property name='Version'>10.0.17763</property>
+      <property name='ProductType' type='uint32'>3</property>
+      <property name='ServicePackMajorVersion' type='uint16'>0</property>
+      <property name='ServicePackMinorVersion' type='uint16'>0</property>
+      <property name='SuiteMask' type='uint32'>400</property>
+      <property name='OperatingSystemSKU' type='uint32'>7</property>
+    </instance>
+    <instance class='Win32_ComputerSystemProduct'><property name='UUID'>TEST-UUID-0001</property></instance>
+    <instance class='Win32_NetworkAdapter'>
+      <property name='AdapterType'>Ethernet 802.3</property>
+      <property name='PhysicalAdapter' type='boolean'>false</property>
+      <property name='NetEnabled' type='boolean'>true</property>
+      <property name='MACAddress'>AA-AA-AA-AA-AA-AA</property>
+    </instance>
+    <instance class='Win32_NetworkAdapter'>
+      <property name='AdapterType'>Ethernet 802.3</property>
+      <property name='PhysicalAdapter' type='boolean'>true</property>
+      <property name='NetEnabled' type='boolean'>true</property>
+      <property name='MACAddress'>00-11-22-33-44-55</property>
+    </instance>
+    <instance class='Win32_Processor'>
+      <property name='Architecture' type='uint16'>9</property>
+      <property name='Level' type='uint16'>6</property>
+      <property name='Revision' type='uint16'>2570</property>
+    </instance>
+    <instance class='Win32_QuickFixEngineering'><property name='HotFixID'>KB8000001</property></instance>
+  </namespace>
+  <namespace name='ROOT\CIMV2\TerminalServices'>
+    <instance class='Win32_TerminalServiceSetting'><property name='TerminalServerMode' type='uint32'>1</property></instance>
+  </namespace>
+</repository>");
+            Environment.SetEnvironmentVariable("SLC_POLICY_FILE", Path.Combine(Root, "policy.txt"));
+            File.WriteAllText(Path.Combine(Root, "policy.txt"), "Example-Policy dword 1\n");
+            const string nt = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+            Reg(nt, "CurrentMajorVersionNumber", 10, RegistryValueKind.DWord);
+            Reg(nt, "CurrentMinorVersionNumber", 0, RegistryValueKind.DWord);
+            Reg(nt, "CurrentBuildNumber", "17763", RegistryValueKind.String);
+            Reg(nt, "UBR", 100, RegistryValueKind.DWord);
         }
 
         public static string DataDir { get { return Path.Combine(Root, "data"); } }

@@ -65,6 +65,11 @@ namespace PatchScanner.Helper
             return uuid;
         }
 
+        /// <summary>
+        /// The address GetIPAddress routes towards to learn the outward address; runs and tests point it at this machine.
+        /// </summary>
+        public static string IPAddressProbeHost = "8.8.8.8";
+
         public static string GetIPAddress()
         {
             string ipstring = string.Empty;
@@ -73,7 +78,7 @@ namespace PatchScanner.Helper
                 // Connecting a UDP socket sends no packet. It only makes the OS pick the route and
                 // the local address for that target, which gives the outward-facing IPv4 address.
                 // This throws when no route exists.
-                socket.Connect("8.8.8.8", 65530);
+                socket.Connect(IPAddressProbeHost, 65530);
                 IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                 ipstring = endPoint.Address.ToString();
             }
