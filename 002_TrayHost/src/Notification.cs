@@ -10,7 +10,7 @@ namespace TrayHost
     /// </summary>
     public class Notification : Form
     {
-        private readonly NotifyIcon trayIcon;
+        internal readonly NotifyIcon trayIcon;
 
         public Notification()
         {

@@ -117,8 +117,9 @@ namespace TrayHost.Tests
             }
             finally
             {
-                Program.ofrm.Invoke((MethodInvoker)(() => Program.ofrm.Close()));
-                ui.Join();
+                // The tray menu's Exit ends the program.
+                Program.ofrm.Invoke((MethodInvoker)(() => Program.ofrm.trayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick()));
+                Assert.True(ui.Join(10000));
             }
         }
 
