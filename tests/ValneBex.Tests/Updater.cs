@@ -47,18 +47,13 @@ namespace ValneBex.Tests
 
         public void Run(string args)
         {
-            Exec("mono", "ValneBex.exe " + args);
+            Win("mono", "ValneBex.exe " + args);
         }
 
         /// <summary>
-        /// Runs one of the Windows program stand-ins on this updater's state, as a setup step.
+        /// Runs a program (a Windows program stand-in, as a setup step) on this updater's state.
         /// </summary>
         public void Win(string program, string args)
-        {
-            Exec(program, args);
-        }
-
-        private void Exec(string program, string args)
         {
             var psi = new ProcessStartInfo(program, args) { WorkingDirectory = ExeDir, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["WINSTUB_STATE"] = State;
