@@ -48,8 +48,9 @@ namespace ValneBex
             }
 
 
-            string appPath = string.Join(";", args);
-            string[] collectionOfArgument = appPath.Split('-');
+            // A switch is an argument that begins with '-', so a '-' inside a path stays in it.
+            string appPath = ";" + string.Join(";", args);
+            string[] collectionOfArgument = appPath.Split(new[] { ";-" }, StringSplitOptions.None);
 
             foreach (string val in collectionOfArgument)
             {
@@ -360,15 +361,17 @@ namespace ValneBex
                         CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true
                     };
                     p.Start();
-                    string o = p.StandardOutput.ReadToEnd();
-                    string er = p.StandardError.ReadToEnd();
+                    // Both streams are read while the process runs, so a full pipe can't block it
+                    // and the timed wait applies.
+                    var o = p.StandardOutput.ReadToEndAsync();
+                    var er = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(timeoutMs))
                     {
                         try { p.Kill(); } catch (Exception ex) { Log.Write("Error occured in RunGuarded (ignored, execution continues) : {0}", "Updater.log", ex.Message); }
                         Log.Write("TIMEOUT {0}ms: {1} {2}", "Updater.log", timeoutMs, exe, args);
                         return -1;
                     }
-                    Log.Write("rc={0}: {1} {2} | {3}{4}", "Updater.log", p.ExitCode, exe, args, o, er);
+                    Log.Write("rc={0}: {1} {2} | {3}{4}", "Updater.log", p.ExitCode, exe, args, o.Result, er.Result);
                     return p.ExitCode;
                 }
             }
@@ -527,7 +530,8 @@ namespace ValneBex
             if (File.Exists(ok)) { PassProbation(p, dir); return; }
 
             // Unique rollback lock — the scheduled task and the in-process driver
-            // cannot both roll back. Whoever loses the race exits.
+            // cannot both roll back. Whoever loses the race exits; the winner
+            // releases it once the rollback is done.
             if (!ClaimRollback(dir))
             {
                 Log.Write("Rollback already claimed by another updater — standing down.", "Updater.log");
@@ -538,6 +542,7 @@ namespace ValneBex
             SetCutoverFailed(p);
             CleanupState(Path.Combine(dir, "transition.state"));
             DeleteSchedTask();
+            CleanupState(Path.Combine(dir, "rollback.lock"));
         }
 
         /// <summary>Atomic claim (CreateNew). True = we own the rollback.</summary>

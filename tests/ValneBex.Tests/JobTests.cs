@@ -21,13 +21,14 @@ namespace ValneBex.Tests
         {
             var u = new Updater();
             WritePayloadZip(u);
-            File.WriteAllText(Path.Combine(u.Root, "update.xml"),
+            // A path with a '-' in it is taken whole.
+            File.WriteAllText(Path.Combine(u.Root, "update-info.xml"),
                 "<UpdateInfo><Updates><version>2</version>"
                 + "<Executables><appName>bash</appName><arguments>payload.sh first</arguments></Executables>"
                 + "<Executables><appName>bash</appName><arguments>payload.sh second</arguments></Executables>"
                 + "</Updates></UpdateInfo>");
 
-            u.Run("-x " + Path.Combine(u.Root, "update.xml") + " -u " + Path.Combine(u.Root, "update.zip"));
+            u.Run("-x " + Path.Combine(u.Root, "update-info.xml") + " -u " + Path.Combine(u.Root, "update.zip"));
 
             Assert.True(File.Exists(Path.Combine(u.Root, "payload.sh")));
             Assert.True(File.Exists(Path.Combine(u.Root, "ran_first.txt")));

@@ -112,6 +112,27 @@ namespace ValneBex.Tests
             Assert.DoesNotContain("agent.msi", File.ReadAllText(Path.Combine(u.State, "products")));
             Assert.True(u.CutoverFailedWritten);
             Assert.False(File.Exists(StateFile(u)));
+
+            // A later cutover from the same backup whose probation also fails rolls back again.
+            File.WriteAllText(StateFile(u), "PROBATION:" + DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds());
+            u.Run("-t " + Plan(u));
+            Assert.DoesNotContain("standing down", u.Log);
+            Assert.False(File.Exists(StateFile(u)));
+        }
+
+        [Fact]
+        public void ChildWritingMuchToStderrDoesNotHangTheCutover()
+        {
+            var u = Cutover();
+            File.WriteAllText(Path.Combine(u.ExeDir, "cutover.ok"), "");
+            // Found in the working folder before PATH: a net.exe that writes 200 KB to stderr first.
+            string net = Path.Combine(u.ExeDir, "net.exe");
+            File.WriteAllText(net, "#!/usr/bin/env bash\nyes | head -c 200000 >&2\nexec net.exe \"$@\"\n");
+            u.Win("chmod", "+x " + net);
+
+            u.Run("-t " + Plan(u));
+
+            Assert.Contains("Cutover PASSED probation", u.Log);
         }
 
         [Fact]

@@ -5,8 +5,8 @@ using System.IO;
 namespace ValneBex.Tests
 {
     /// <summary>
-    /// A copy of ValneBex.exe in a folder of its own (no '-' in its path), with its own stand-in
-    /// state folder and Mono registry, run as its users run it.
+    /// A copy of ValneBex.exe in a folder of its own, with its own stand-in state folder and Mono
+    /// registry, run as its users run it.
     /// </summary>
     class Updater
     {
@@ -60,8 +60,14 @@ namespace ValneBex.Tests
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
             using (var p = Process.Start(psi))
             {
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
+                var output = p.StandardOutput.ReadToEndAsync();
+                // A run that hangs is ended, so its test fails instead of waiting for ever.
+                if (!p.WaitForExit(60000))
+                {
+                    p.Kill();
+                    throw new TimeoutException(program + " " + args + " did not end within 60 s");
+                }
+                output.Wait();
             }
         }
     }
