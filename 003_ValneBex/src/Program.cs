@@ -231,6 +231,7 @@ namespace ValneBex
                 try { if (errw != null) errw.Dispose(); } catch (Exception ex) { Log.Write("Error occured in RunLongProcess (ignored, execution continues) : {0}", "Updater.log", ex.Message); }
                 try { if (File.Exists(tempOut)) File.Delete(tempOut); } catch (Exception ex) { Log.Write("Error occured in RunLongProcess (ignored, execution continues) : {0}", "Updater.log", ex.Message); }
                 try { if (File.Exists(tempErr)) File.Delete(tempErr); } catch (Exception ex) { Log.Write("Error occured in RunLongProcess (ignored, execution continues) : {0}", "Updater.log", ex.Message); }
+                proc.Dispose();
             }
             return exitcode;
         }
@@ -244,10 +245,11 @@ namespace ValneBex
             try
             {
                 Process pr7zip = new Process();
-                ProcessStartInfo pinfo = new ProcessStartInfo() { CreateNoWindow = true, UseShellExecute = false, Arguments = string.Format("x \"" + zipfilepath + "\" -r -aoa -o\"" + Path.GetDirectoryName(zipfilepath) + "\"") , FileName = "7z.exe" };
+                ProcessStartInfo pinfo = new ProcessStartInfo() { CreateNoWindow = true, UseShellExecute = false, Arguments = "x \"" + zipfilepath + "\" -r -aoa -o\"" + Path.GetDirectoryName(zipfilepath) + "\"", FileName = "7z.exe" };
                 pr7zip.StartInfo = pinfo;
                 pr7zip.Start();
                 pr7zip.WaitForExit();
+                pr7zip.Dispose();
             }
             catch (Exception e)
             {
@@ -659,6 +661,7 @@ namespace ValneBex
                         name.Equals("cutover.ok", StringComparison.OrdinalIgnoreCase) ||
                         name.Equals("rollback.lock", StringComparison.OrdinalIgnoreCase)) continue;
                     string rel = f.Substring(source.Length).TrimStart('\\', '/');
+                    if (Path.GetDirectoryName(rel).StartsWith("legacy", StringComparison.OrdinalIgnoreCase)) continue;
                     string dst = Path.Combine(dest, rel);
                     Directory.CreateDirectory(Path.GetDirectoryName(dst));
                     File.Copy(f, dst, true);
