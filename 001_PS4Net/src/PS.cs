@@ -38,13 +38,19 @@ namespace PS4Net
 
             pipeline.Commands.Add("Out-String");
 
-            // execute the script
+            // execute the script, closing the runspace even when the script throws
 
-            Collection<PSObject> results = pipeline.Invoke();
+            Collection<PSObject> results;
+            try
+            {
+                results = pipeline.Invoke();
+            }
+            finally
+            {
+                // close the runspace
 
-            // close the runspace
-
-            runspace.Close();
+                runspace.Close();
+            }
 
             // convert the script result into a single string
 
@@ -141,6 +147,9 @@ Write-Output $updates";
             {
                 System.Threading.Thread.Sleep(5);
             }
+            // The timer ends with its run, so it cannot close a later run's runspace.
+            if (tmr != null) tmr.Dispose();
+            tmr = null;
 
             // Holds whatever Output_DataReady appended before the runspace closed, so a timed-out
             // run returns partial output.
@@ -213,8 +222,9 @@ Write-Output $updates";
                     if (!string.IsNullOrEmpty(str))
                     {
                         // Values are split on every colon and rejoined, so "Time : 10:30" keeps
-                        // "10:30"; values with a colon lose their leading space, others keep it.
-                        var dict = str.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(value => value.Split(':')).ToDictionary(pair => pair[0].Trim(), pair => pair.Length == 2 ? pair[1] : (Object)string.Join(":", pair.Skip(1)));
+                        // "10:30"; values with a colon lose their leading space, others keep it. A
+                        // name that comes twice keeps its first value.
+                        var dict = str.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(value => value.Split(':')).GroupBy(pair => pair[0].Trim(), (name, pairs) => pairs.First()).ToDictionary(pair => pair[0].Trim(), pair => pair.Length == 2 ? pair[1] : (Object)string.Join(":", pair.Skip(1)));
                         list.Add(dict);
                     }
                 }

@@ -33,5 +33,13 @@ namespace PS4Net.Tests
             var lines = Run("'x'; 'y'").Trim().Split('\n');
             Assert.Equal(new[] { "x", "y" }, System.Array.ConvertAll(lines, l => l.Trim()));
         }
+
+        [Fact]
+        public void TimedRunIsNotCutShortByAnEarlierRunsTimer()
+        {
+            Assert.Equal("a", PS.RunScript("'a'", 2).Trim());
+            // The first run's two seconds pass while this one sleeps.
+            Assert.Equal("b", PS.RunScript("Start-Sleep -Seconds 4; 'b'", 0).Trim());
+        }
     }
 }
