@@ -36,6 +36,23 @@ namespace PatchScanner.Tests
         }
 
         [Fact]
+        public void OrderedWindowsVersionRulesKeepTheSystemMinor()
+        {
+            const string nt = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+            Reg(nt, "CurrentMinorVersionNumber", 3, RegistryValueKind.DWord);
+            try
+            {
+                Assert.Equal(new[] { true, false },
+                    RuleResults(@"<bar:WindowsVersion Comparison=""GreaterThan"" MajorVersion=""10"" MinorVersion=""0"" />",
+                                @"<bar:WindowsVersion Comparison=""LessThanOrEqualTo"" MajorVersion=""10"" MinorVersion=""0"" />"));
+            }
+            finally
+            {
+                Reg(nt, "CurrentMinorVersionNumber", 0, RegistryValueKind.DWord);
+            }
+        }
+
+        [Fact]
         public void HotfixKnownOnlyToWmiCountsAsInstalled()
         {
             string id = NewId();

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
+using PatchScanner.Helper;
 using Xunit;
 using static PatchScanner.Tests.Machine;
 
@@ -69,13 +71,13 @@ namespace PatchScanner.Tests
             File.SetLastWriteTimeUtc(file, new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             long size = new FileInfo(file).Length;
             Reg(@"SOFTWARE\RuleTests\Files", "Dir", DataDir, RegistryValueKind.String);
-            // FileExists and FileModified trim no leading backslash, so the paths are written without one.
-            const string F = @"Csidl=""28"" Path=""RuleFiles\app.dll""";
+            // Paths are written with a leading backslash, which every file rule trims.
+            const string F = @"Csidl=""28"" Path=""\RuleFiles\app.dll""";
             const string R = @"Key=""HKEY_LOCAL_MACHINE"" Subkey=""SOFTWARE\RuleTests\Files"" Value=""Dir""";
 
             Assert.Equal(new[] { true, false, true, false, true, false, true, false, true, false, true, false, true, false },
                 RuleResults("<bar:FileExists " + F + " />",
-                            @"<bar:FileExists Csidl=""28"" Path=""RuleFiles\missing.dll"" />",
+                            @"<bar:FileExists Csidl=""28"" Path=""\RuleFiles\missing.dll"" />",
                             "<bar:FileVersion " + F + @" Comparison=""GreaterThanOrEqualTo"" Version=""2.5.0.0"" />",
                             "<bar:FileVersion " + F + @" Comparison=""LessThan"" Version=""2.0.0.0"" />",
                             "<bar:FileVersionEx " + F + @" Comparison=""GreaterThan"" Version=""2.4.9.0"" />",
@@ -84,10 +86,26 @@ namespace PatchScanner.Tests
                             "<bar:FileSize " + F + @" Comparison=""GreaterThan"" Size=""" + size + @""" />",
                             "<bar:FileModified " + F + @" Comparison=""GreaterThan"" Modified=""2019-06-01T00:00:00Z"" />",
                             "<bar:FileModified " + F + @" Comparison=""LessThan"" Modified=""2019-06-01T00:00:00Z"" />",
-                            "<bar:FileExistsPrependRegSz " + R + @" Path=""RuleFiles\app.dll"" />",
-                            "<bar:FileExistsPrependRegSz " + R + @" Path=""RuleFiles\missing.dll"" />",
-                            "<bar:FileVersionPrependRegSz " + R + @" Path=""RuleFiles\app.dll"" Comparison=""GreaterThanOrEqualTo"" Version=""2.0.0.0"" />",
-                            "<bar:FileVersionPrependRegSz " + R + @" Path=""RuleFiles\app.dll"" Comparison=""LessThan"" Version=""2.0.0.0"" />"));
+                            "<bar:FileExistsPrependRegSz " + R + @" Path=""\RuleFiles\app.dll"" />",
+                            "<bar:FileExistsPrependRegSz " + R + @" Path=""\RuleFiles\missing.dll"" />",
+                            "<bar:FileVersionPrependRegSz " + R + @" Path=""\RuleFiles\app.dll"" Comparison=""GreaterThanOrEqualTo"" Version=""2.0.0.0"" />",
+                            "<bar:FileVersionPrependRegSz " + R + @" Path=""\RuleFiles\app.dll"" Comparison=""LessThan"" Version=""2.0.0.0"" />"));
+        }
+
+        [Fact]
+        public void RunRegistryFetchesTheNamedProperties()
+        {
+            Reg(@"SOFTWARE\RunRegistry\A", "DisplayName", "alpha", RegistryValueKind.String);
+            Reg(@"SOFTWARE\RunRegistry\A", "Size", 1, RegistryValueKind.DWord);
+            Reg(@"SOFTWARE\RunRegistry\A\B", "DisplayName", "beta", RegistryValueKind.String);
+            const string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\RunRegistry";
+
+            // The key's direct children, then, with a destination key, the whole tree below it.
+            var children = (List<Dictionary<string, object>>)RegUtil.RunRegistry(key, null, null, "displayname");
+            var tree = ((List<Dictionary<string, object>>)RegUtil.RunRegistry(key, null, "A", "displayname")).Single().Values.Cast<Dictionary<string, object>>();
+
+            Assert.Equal(new[] { "alpha" }, children.SelectMany(values => values.Values));
+            Assert.Equal(new[] { "alpha", "beta" }, tree.SelectMany(values => values.Values).OrderBy(v => v));
         }
 
         [Fact]

@@ -36,11 +36,13 @@ namespace PatchScanner.BasicApplicability
             this.apppath = path;
         }
         /// <summary>
-        /// Unlike FileVersion, no leading backslash is trimmed. A rooted apppath makes Path.Combine
-        /// ignore the special folder.
+        /// As in FileVersion, one leading backslash is trimmed so that Path.Combine does not treat
+        /// apppath as rooted and drop the special folder.
         /// </summary>
         public void Compare(string patchloggerfile,int level,ref ARResult arresult)
         {
+            if (apppath.StartsWith(@"\"))
+                apppath = apppath.Substring(1);
             // A non-numeric Csidl makes Convert throw here, and nothing catches it.
             string location = System.IO.Path.Combine(Environment.GetFolderPath((Environment.SpecialFolder)Convert.ToInt32(Csidl)), apppath);
             bool Result = System.IO.File.Exists(location);

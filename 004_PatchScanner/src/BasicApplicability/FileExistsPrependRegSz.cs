@@ -47,6 +47,9 @@ namespace PatchScanner.BasicApplicability
         /// </summary>
         public void Compare(string patchloggerfile,int level, ref ARResult arresult)
         {
+            // One leading backslash is trimmed so that Path.Combine keeps the registry folder.
+            if (apppath.StartsWith(@"\"))
+                apppath = apppath.Substring(1);
             string location = System.IO.Path.Combine(pathInReg, apppath);
             bool Result = System.IO.File.Exists(location);
             if (Result)

@@ -54,6 +54,9 @@ namespace PatchScanner.BasicApplicability
             string sresult=string.Empty;
             if (!string.IsNullOrEmpty(this.Modified))
             {
+                // One leading backslash is trimmed so that Path.Combine keeps the special folder.
+                if (apppath.StartsWith(@"\"))
+                    apppath = apppath.Substring(1);
                 string path = System.IO.Path.Combine(Environment.GetFolderPath((Environment.SpecialFolder)Convert.ToInt32(Csidl)), apppath);
                 if (File.Exists(path))
                 {

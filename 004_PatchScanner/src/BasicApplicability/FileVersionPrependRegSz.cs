@@ -66,6 +66,9 @@ namespace PatchScanner.BasicApplicability
             try
             {
                 pathInReg = System.Convert.ToString(RegUtil.GetRegValue(Key + @"\" + Subkey, Value));
+                // One leading backslash is trimmed so that Path.Combine keeps the registry folder.
+                if (apppath.StartsWith(@"\"))
+                    apppath = apppath.Substring(1);
                 fileversioninfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(pathInReg,apppath));
             }
             catch (Exception ex)

@@ -251,18 +251,27 @@ namespace PatchScanner.Helper
                 string lastkey = keyitems[keyitems.Count - 1];
                 foreach (string sk in subKeys)
                 {
-                    RegistryKey subKey = rk.OpenSubKey(sk);
-                    // Both branches recurse into every subkey, so keyfilter never removes a subkey
-                    // from the walk.
-                    if (string.IsNullOrEmpty(keyfilter))
+                    // A subkey that can't be opened is skipped and the walk goes on with its
+                    // siblings; each opened subkey is closed after its branch.
+                    try
                     {
-                        allvalues(subKey, ref dict, keyfilter, valuefilter);
+                        using (RegistryKey subKey = rk.OpenSubKey(sk))
+                        {
+                            // Both branches recurse into every subkey, so keyfilter never removes a subkey
+                            // from the walk.
+                            if (string.IsNullOrEmpty(keyfilter))
+                            {
+                                allvalues(subKey, ref dict, keyfilter, valuefilter);
+                            }
+                            else
+                            {
+                                if (subKey.Name.Contains(keyfilter)) { allvalues(subKey, ref dict, keyfilter, valuefilter); continue; }
+                                allvalues(subKey, ref dict, keyfilter, valuefilter);
+                            }
+                        }
                     }
-                    else
-                    {
-                        if (subKey.Name.Contains(keyfilter)) { allvalues(subKey, ref dict, keyfilter, valuefilter); continue; }
-                        allvalues(subKey, ref dict, keyfilter, valuefilter);
-                    }
+                    catch (Exception exc1)
+                    { string errmsg = exc1.Message; }
                 }
             }
             catch (Exception exc)
@@ -299,10 +308,17 @@ namespace PatchScanner.Helper
                                 string[] keyList = userKey.GetSubKeyNames();
                                 foreach (string item1 in keyList)
                                 {
-                                    RegistryKey regKey = userKey.OpenSubKey(item1);
-                                    // props is passed in the valuefilter position of GetValues, so
-                                    // it filters values by content, not by name.
-                                    retResults.Add(GetValues(regKey, props));
+                                    // A child that can't be read is logged and its siblings are
+                                    // still read; props names the values to fetch.
+                                    try
+                                    {
+                                        RegistryKey regKey = userKey.OpenSubKey(item1);
+                                        retResults.Add(GetValues(regKey, null, props));
+                                    }
+                                    catch (Exception exc1)
+                                    {
+                                        Logger.WritePatchLog("Patchscan.log", 1, "Error occured in RunRegistry (ignored, execution continues) : " + exc1.Message);
+                                    }
                                 }
                             }
                         }
@@ -329,8 +345,15 @@ namespace PatchScanner.Helper
                         string[] keyList = regKey.GetSubKeyNames();
                         foreach (string item1 in keyList)
                         {
-                            RegistryKey regKey1 = regKey.OpenSubKey(item1);
-                            retResults.Add(GetValues(regKey1, props));
+                            try
+                            {
+                                RegistryKey regKey1 = regKey.OpenSubKey(item1);
+                                retResults.Add(GetValues(regKey1, null, props));
+                            }
+                            catch (Exception exc)
+                            {
+                                Logger.WritePatchLog("Patchscan.log", 1, "Error occured in RunRegistry (ignored, execution continues) : " + exc.Message);
+                            }
                         }
                     }
                 }
@@ -407,21 +430,23 @@ namespace PatchScanner.Helper
                 string[] subKeys = rk.GetSubKeyNames();
                 foreach (string sk in subKeys)
                 {
-                    RegistryKey subKey = rk.OpenSubKey(sk);
+                    RegistryKey subKey = null;
                     try
                     {
+                        subKey = rk.OpenSubKey(sk);
                         // Path.Combine joins with a backslash, which gives the usual registry path
                         // form, for example "HKEY_LOCAL_MACHINE\A" + "B" ->
                         // "HKEY_LOCAL_MACHINE\A\B".
-                        if (subKey.ValueCount > 0) dict.Add(System.IO.Path.Combine(rk.Name, sk), GetValues(subKey, props));
+                        if (subKey.ValueCount > 0) dict.Add(System.IO.Path.Combine(rk.Name, sk), GetValues(subKey, null, props));
                     }
                     catch (Exception exc1)
                     {
                         Logger.WritePatchLog("Patchscan.log", 1, "Error occured in IterateNode (ignored, execution continues) : " + exc1.Message);
                     }
-                    // Recursion goes on even when adding this node failed, so a bad node does not
-                    // hide its children.
+                    // Recursion goes on even when opening or adding this node failed, so a bad node
+                    // does not hide its siblings or children.
                     IterateNode(subKey, ref dict, props, scanprops);
+                    if (subKey != null) subKey.Close();
                 }
             }
             catch (Exception exc)

@@ -264,15 +264,15 @@ namespace PatchScanner.Helper
 
         
         /// <summary>
-        /// Each system part is used only where the matching XML part is above 0; otherwise the
-        /// XML's own part is used. Example: XML 6.1 and system 10.0.19045 give 10.0.
-        /// Convert.ToInt32 turns a null property into 0 and throws on non-numeric text. An XML
-        /// minor of 0 keeps 0 whatever the system minor is.
+        /// The system minor is always used, since an XML minor of 0 is a real part. Each other
+        /// system part is used only where the matching XML part is above 0; otherwise the XML's own
+        /// part is used. Example: XML 6.1 and system 10.0.19045 give 10.0.
+        /// Convert.ToInt32 turns a null property into 0 and throws on non-numeric text.
         /// </summary>
         private Version GetMaskedSystemVersion(Version xmlversion)
         {         
             int major =  xmlversion.Major > 0? Convert.ToInt32(MajorVersion) : xmlversion.Major;
-            int minor =  xmlversion.Minor > 0? Convert.ToInt32(MinorVersion) : xmlversion.Minor;
+            int minor =  Convert.ToInt32(MinorVersion);
             int build = xmlversion.Build > 0? Convert.ToInt32(BuildNumber) : xmlversion.Build;
             int revision = xmlversion.Revision > 0? Convert.ToInt32(Revision) : xmlversion.Revision;
 
