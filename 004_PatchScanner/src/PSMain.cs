@@ -171,6 +171,7 @@ namespace PatchScanner
             {
                 Logger.WritePatchLog("Patchscan.log", level,
                                              string.Format("Error {0} occur while UpdatePatchList.", ex.Message));
+                return false;
             }
 
             var retstatus = true;
@@ -197,6 +198,7 @@ namespace PatchScanner
             {
                 Logger.WritePatchLog("Patchscan.log", level,
                                              string.Format("Error {0} occur while UpdatePatchList.", ex.Message));
+                return false;
             }
 
             var retstatus = true;
@@ -498,8 +500,8 @@ namespace PatchScanner
                                      {
                                          try
                                          {
-                                             ++filenumber;
-                                             if (filenumber%processFilesInSlot == 0)
+                                             int fileindex = Interlocked.Increment(ref filenumber);
+                                             if (fileindex%processFilesInSlot == 0)
                                              {
                                                  // Just after a publish, sleeprequired is false, so
                                                  // the next slot boundary skips one pause and re-arms
@@ -516,12 +518,12 @@ namespace PatchScanner
                                             
                                              if (File.Exists(patch.fileName))
                                              {
-                                                 Scanfile(logger, filenumber, totalfiles, ref patch, cbs);
+                                                 Scanfile(logger, fileindex, totalfiles, ref patch, cbs);
                                              }
                                              else
                                              {
                                                  logger.Info(string.Format(
-                                                     "[{0:D5} of {1:D5}] File not found at given path : {2}", filenumber,
+                                                     "[{0:D5} of {1:D5}] File not found at given path : {2}", fileindex,
                                                      totalfiles, Path.GetFileName(patch.fileName)));
                                              }
                                          }
@@ -694,17 +696,21 @@ namespace PatchScanner
             {
                 if (monitorStatus.Contains(upd.patchStatus.ToString().ToUpperInvariant()))
                 {
-                    patchpublishcount++;
-
-                    // The publish threshold doubles after each publish. Starting from 10,
-                    // listeners fire on the 11th matching result, then after 21 more, then after
-                    // 41 more.
-                    if (patchpublishcount > MAX_PATCHPUBLISH_COUNT)
+                    // Workers count under one lock, so no count or publish is lost or doubled.
+                    lock (monitorStatus)
                     {
-                        OnPublistResult(this);
-                        sleeprequired = false;
-                        patchpublishcount = 0;
-                        MAX_PATCHPUBLISH_COUNT *= 2;
+                        patchpublishcount++;
+
+                        // The publish threshold doubles after each publish. Starting from 10,
+                        // listeners fire on the 11th matching result, then after 21 more, then after
+                        // 41 more.
+                        if (patchpublishcount > MAX_PATCHPUBLISH_COUNT)
+                        {
+                            OnPublistResult(this);
+                            sleeprequired = false;
+                            patchpublishcount = 0;
+                            MAX_PATCHPUBLISH_COUNT *= 2;
+                        }
                     }
                 }
             }
@@ -851,7 +857,7 @@ namespace PatchScanner
         }
 
         /// <summary>
-        /// An empty kbid is replaced by "NONE" so the substring test below looks for "KBNONE"
+        /// An empty kbid is replaced by "NONE" so the test below looks for "KBNONE"
         /// rather than a bare "KB".
         /// </summary>
         private bool IsPatchInstalled(PackageUpdateType packageupdatetype, string kbid, string uuid)
@@ -869,15 +875,16 @@ namespace PatchScanner
                     if (defenderKBIds.Contains(kbid))
                     {
                         if (historyUpdates.Contains(uuid.ToUpperInvariant()))
-                            return packageupdatetype == PackageUpdateType.Software && patchinstalledlist.Contains("KB" + kbid);
+                            return packageupdatetype == PackageUpdateType.Software && System.Text.RegularExpressions.Regex.IsMatch(patchinstalledlist, "KB" + System.Text.RegularExpressions.Regex.Escape(kbid) + @"(?!\d)");
 
                         return false;
                     }
                 }
             }
-            // This matches by substring against the installed-list string that the caller
-            // supplied, and only Software updates can be reported installed this way.
-            return packageupdatetype == PackageUpdateType.Software && patchinstalledlist.Contains("KB" + kbid);
+            // This looks for "KB" and the number, with no digit after it, in the installed-list
+            // string that the caller supplied, and only Software updates can be reported
+            // installed this way.
+            return packageupdatetype == PackageUpdateType.Software && System.Text.RegularExpressions.Regex.IsMatch(patchinstalledlist, "KB" + System.Text.RegularExpressions.Regex.Escape(kbid) + @"(?!\d)");
         }
 
         public bool IsCBSInstalled(log4net.ILog logger, string kbid)
@@ -2164,7 +2171,7 @@ namespace PatchScanner
             }
             catch (Exception ex)
             {
-                var msg = ex.Message;
+                Logger.WritePatchLog("Patchscan.log", level, "Error : " + ex.Message + " occured while TestInsertUpdate.");
             }
         }
 

@@ -114,9 +114,14 @@ namespace PatchScanner.Tests
         {
             string folder = JobFolder();
             var scanner = new PSMain();
-            scanner.UpdateInstalledResult("KB6000302;KB6000303");
+            // A longer KB number in the list is another update's.
+            scanner.UpdateInstalledResult("KB60003031");
             scanner.UpdateCatagories("*");
             scanner.UpdatePatchList(folder);
+            scanner.StartScan(Log);
+            Assert.Equal("PARTIALLYINSTALLED", Statuses(scanner)[WithSubKbs]);
+
+            scanner.UpdateInstalledResult("KB6000302;KB6000303");
             scanner.StartScan(Log);
             Assert.Equal("INSTALLED", Statuses(scanner)[WithSubKbs]);
 

@@ -98,7 +98,7 @@ namespace PatchScanner.Helper
                                 string item = systemInfoVal.Find(os => os.Contains(prop));
                                 // Splits at the first colon only, so a value that itself contains
                                 // colons, such as a time, is kept whole.
-                                systemInfo.Add(item.Substring(0, item.IndexOf(':')), item.Substring(item.IndexOf(':') + 1).Trim());
+                                systemInfo[item.Substring(0, item.IndexOf(':'))] = item.Substring(item.IndexOf(':') + 1).Trim();
                             }
                             catch (System.Exception sex)
                             {
@@ -115,7 +115,7 @@ namespace PatchScanner.Helper
                         {
                             // A line without a colon, such as a blank line or a continuation line,
                             // makes Substring throw, and the line is just logged and skipped.
-                            systemInfo.Add(item.Substring(0, item.IndexOf(':')), item.Substring(item.IndexOf(':') + 1).Trim());
+                            systemInfo[item.Substring(0, item.IndexOf(':'))] = item.Substring(item.IndexOf(':') + 1).Trim();
                         }
                         catch (System.Exception sex)
                         {

@@ -8,7 +8,7 @@ namespace PatchScanner.Helper
 {
     public class Logger
     {
-        private static ConcurrentDictionary<string, ConcurrentBag<string>> logQueue = new ConcurrentDictionary<string, ConcurrentBag<string>>();
+        private static ConcurrentDictionary<string, ConcurrentQueue<string>> logQueue = new ConcurrentDictionary<string, ConcurrentQueue<string>>();
         private static readonly object writerLock = new object();
         /// <summary>
         /// Each level adds a tag, so level 2 gives the prefix "L1 L2 ". When logging is off, lines
@@ -44,8 +44,8 @@ namespace PatchScanner.Helper
             }
             else
             {
-                ConcurrentBag<string> result = logQueue.GetOrAdd(sPath, (s) => new ConcurrentBag<string>());
-                result.Add(sNewLogMessage);
+                ConcurrentQueue<string> result = logQueue.GetOrAdd(sPath, (s) => new ConcurrentQueue<string>());
+                result.Enqueue(sNewLogMessage);
             }
         }
 
@@ -154,8 +154,8 @@ namespace PatchScanner.Helper
         }
 
         /// <summary>
-        /// This takes no writer lock. Each path's bag is removed before it is written, so lines
-        /// queued after the removal go to a fresh bag for a later flush.
+        /// This takes no writer lock. Each path's queue is removed before it is written, so lines
+        /// queued after the removal go to a fresh queue for a later flush.
         /// </summary>
         public static void FlushPatchLog()
         {
@@ -164,7 +164,7 @@ namespace PatchScanner.Helper
             {
                 try
                 {
-                    ConcurrentBag<string> result;
+                    ConcurrentQueue<string> result;
                     if (!logQueue.TryRemove(key, out result))
                     {
                         continue;
@@ -172,8 +172,7 @@ namespace PatchScanner.Helper
                     CreatePatchLogDir();
                     using (StreamWriter sw = new StreamWriter(key, true))
                     {
-                        // ConcurrentBag does not keep insertion order, so the flushed lines may
-                        // come out of time order.
+                        // The queue keeps the order in which the lines were written.
                         foreach (string message in result)
                         {
                             sw.WriteLine(message);

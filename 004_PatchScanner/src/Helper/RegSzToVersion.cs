@@ -88,7 +88,7 @@ namespace PatchScanner.Helper
                     switch (Comparison)
                     {
                         case "EqualTo":
-                            result = realvalue.Equals(Data);
+                            result = SysUtility.VersionToInt64(realvalue) == SysUtility.VersionToInt64(Data);
                             if (result) arresult.AppRuleResult.Add(1);
                             else arresult.AppRuleResult.Add(0);
                             break;

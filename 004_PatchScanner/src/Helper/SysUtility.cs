@@ -137,6 +137,7 @@ namespace PatchScanner.Helper
                 zipprocess.StartInfo = startinfo;
                 zipprocess.Start();
                 zipprocess.WaitForExit();
+                zipprocess.Dispose();
             }
             catch (Exception exc) { Logger.WritePatchLog("Patchscan.log", 1, "Error occured in ExtractZip (ignored, execution continues) : " + exc.Message); }
         }
@@ -160,6 +161,7 @@ namespace PatchScanner.Helper
                 zipprocess.StartInfo = startinfo;
                 zipprocess.Start();
                 zipprocess.WaitForExit();
+                zipprocess.Dispose();
             }
             catch (Exception exc)
             { Logger.WritePatchLog("Patchscan.log", 1, "Error occured in ExtractZip (ignored, execution continues) : " + exc.Message); }
@@ -193,19 +195,19 @@ namespace PatchScanner.Helper
             // output of query user is small.
             process.WaitForExit();
             string output = process.StandardOutput.ReadToEnd();
+            process.Dispose();
             string[] qresults = output.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string item in qresults)
             {
                 if (item.ToLowerInvariant().Contains("console"))
                 {
-                    // The lower-case test covers "Console", but IndexOf is case-sensitive and
-                    // returns -1 on a case mismatch, which makes Substring throw.
-                    consoleuser = item.Substring(0, item.IndexOf("console") - 1).Trim();
+                    // The position is taken from the lower-cased line too, so "Console" is found.
+                    consoleuser = item.Substring(0, item.ToLowerInvariant().IndexOf("console") - 1).Trim();
                     break;
                 }
                 else if (item.ToLowerInvariant().Contains("rdp"))
                 {
-                    consoleuser = item.Substring(0, item.IndexOf("rdp") - 1).Trim();
+                    consoleuser = item.Substring(0, item.ToLowerInvariant().IndexOf("rdp") - 1).Trim();
                     break;
                 }
             }
@@ -222,7 +224,7 @@ namespace PatchScanner.Helper
         /// <returns>The OS version.</returns>
         public static Version GetOSVersion()
         {
-            // Stays 0.0 when the registry read fails, because the exception is swallowed.
+            // Stays 0.0 when the registry read fails; the exception is logged.
             Version osVersion = new Version();
             try
             {
@@ -257,7 +259,7 @@ namespace PatchScanner.Helper
             }
             catch (Exception exc)
             {
-                string errmsg = exc.Message;
+                Logger.WritePatchLog("Patchscan.log", 1, "Error occured in GetOSVersion (ignored, execution continues) : " + exc.Message);
             }
             return osVersion;
         }

@@ -49,6 +49,7 @@ namespace PatchScanner.Helper
             }
             catch (Exception e)
             {
+                arresult.AppRuleResult.Add(0);
                 Logger.WritePatchLog(patchloggerfile, level, "WmlQuery Error : " + e.Message);
             }       
         }
