@@ -80,8 +80,7 @@ namespace PS4Net
 $updates = $SearchUpdates.replace(""Package Identity : "", """") | findstr ""KB" + kbNumber + @"""
 Write-Output $updates";
             // Goes through the untimed overload, which also resets the shared result field.
-            var result = RunScript(script);
-            return result;
+            return RunScript(script);
         }
 
         private static System.Timers.Timer tmr = null;
@@ -157,13 +156,13 @@ Write-Output $updates";
         }
         private static void Output_DataReady(object sender, EventArgs e)
         {
-            PipelineReader<PSObject> temp = sender as PipelineReader<PSObject>;
-            if (temp != null)
+            PipelineReader<PSObject> reader = sender as PipelineReader<PSObject>;
+            if (reader != null)
             {
                 // Drains everything buffered, since one event may cover several objects.
-                while (temp.Count > 0)
+                while (reader.Count > 0)
                 {
-                    result += temp.Read().ToString() + Environment.NewLine;
+                    result += reader.Read().ToString() + Environment.NewLine;
                 }
             }
         }
@@ -175,15 +174,15 @@ Write-Output $updates";
             // RunScript.
             if (e.PipelineStateInfo.State == PipelineState.Completed)
             {
-                Pipeline tmpPL = sender as Pipeline;
-                tmpPL.StopAsync();
-                tmpPL.Runspace.Close();
+                Pipeline endedPipeline = sender as Pipeline;
+                endedPipeline.StopAsync();
+                endedPipeline.Runspace.Close();
             }
             else if (e.PipelineStateInfo.State == PipelineState.Failed)
             {
-                Pipeline tmpPL = sender as Pipeline;
-                tmpPL.StopAsync();
-                tmpPL.Runspace.Close();
+                Pipeline endedPipeline = sender as Pipeline;
+                endedPipeline.StopAsync();
+                endedPipeline.Runspace.Close();
             }
 
         }
