@@ -61,7 +61,7 @@ namespace TrayHost
             // Brand line above the title; the header grows to fit a wrapped title.
             var lblBrand = new Label { AutoSize = true, Font = Popup.Ui(11.5f, false, true), ForeColor = Popup.BrandBlue,
                 Text = "ZENRERIX SERVICEOPS", Location = new Point(PAD + 46, 13) };
-            var lblArg = new Label { AutoSize = true, UseMnemonic = false, Font = Popup.Ui(17f, true), ForeColor = Popup.TextColor,
+            var lblTitle = new Label { AutoSize = true, UseMnemonic = false, Font = Popup.Ui(17f, true), ForeColor = Popup.TextColor,
                 Location = new Point(PAD + 46, 29), MaximumSize = new Size(FORM_WIDTH - PAD * 2 - 46 - 28, 48),
                 Text = title ?? string.Empty };
 
@@ -71,18 +71,18 @@ namespace TrayHost
                 Font = new Font("Segoe UI", 15f, FontStyle.Regular, GraphicsUnit.Point),
                 ForeColor = Popup.MutedColor
             };
-            var ci = lblClose.PreferredSize;
+            var closeSize = lblClose.PreferredSize;
             // Centres the close glyph inside a 28-pixel square at the top right, level with the
             // logo.
-            lblClose.Location = new Point(FORM_WIDTH - PAD - 28 + (28 - ci.Width) / 2, ARROW_HEIGHT + (28 - ci.Height) / 2);
+            lblClose.Location = new Point(FORM_WIDTH - PAD - 28 + (28 - closeSize.Width) / 2, ARROW_HEIGHT + (28 - closeSize.Height) / 2);
             lblClose.MouseEnter += (s, e) => lblClose.ForeColor = Popup.TextColor;
             lblClose.MouseLeave += (s, e) => lblClose.ForeColor = Popup.MutedColor;
             lblClose.Click += (s, e) => Close();
 
-            pnlHeader.Controls.Add(logo); pnlHeader.Controls.Add(lblBrand); pnlHeader.Controls.Add(lblArg); pnlHeader.Controls.Add(lblClose);
+            pnlHeader.Controls.Add(logo); pnlHeader.Controls.Add(lblBrand); pnlHeader.Controls.Add(lblTitle); pnlHeader.Controls.Add(lblClose);
             // The header is at least 62 pixels; a title wrapped to two lines (capped at 48 pixels
             // high) pushes it taller, with ARROW_HEIGHT of space kept below the title.
-            int headerH = Math.Max(62, lblArg.Top + lblArg.PreferredSize.Height + ARROW_HEIGHT);
+            int headerH = Math.Max(62, lblTitle.Top + lblTitle.PreferredSize.Height + ARROW_HEIGHT);
             pnlHeader.SetBounds(0, pnlAccent.Bottom, FORM_WIDTH, headerH);
 
             // Up to 4 lines of message show in full; anything longer is reached with two small scroll arrows

@@ -19,8 +19,8 @@ namespace TrayHost
     static class Program
     {
         public static ServiceHost host;
-        public static Notification ofrm;
-        public static Popup opopup;
+        public static Notification notification;
+        public static Popup popup;
         public static string APPDIR;
         public static bool PatchEnabled = false;
 
@@ -81,11 +81,11 @@ namespace TrayHost
                 host.Open();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                ofrm = new Notification();
+                notification = new Notification();
                 // Set after the window is created, so log calls made before this point are not
                 // written to file.
                 Log.WriteToFile = true;
-                Application.Run(ofrm);
+                Application.Run(notification);
             }
             catch (Exception ex)
             {
@@ -110,9 +110,7 @@ namespace TrayHost
                     process.StartInfo.FileName = "netsh.exe";
                     // Double quotes are removed from the user name so it cannot break out of the
                     // quoted argument.
-                    string argument = string.Format(" http add urlacl url=http://+:{0}/ user=\"{1}\"", port, username.Replace("\"", ""));
-
-                    process.StartInfo.Arguments = argument;
+                    process.StartInfo.Arguments = string.Format(" http add urlacl url=http://+:{0}/ user=\"{1}\"", port, username.Replace("\"", ""));
                     process.StartInfo.UseShellExecute = true;
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -145,9 +143,7 @@ namespace TrayHost
             {
                 process.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 process.StartInfo.FileName = "cmd.exe";
-                var argument = string.Format(" /C netsh http show urlacl url = http://+:{0}/", port);
-
-                process.StartInfo.Arguments = argument;
+                process.StartInfo.Arguments = string.Format(" /C netsh http show urlacl url = http://+:{0}/", port);
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -167,14 +163,12 @@ namespace TrayHost
 
         static int GetPort(Uri uri)
         {
-            int result = 0;
             Regex r = new Regex(@"^(?<proto>\w+)://[^/]+?(?<port>:\d+)?/",
                                 RegexOptions.None);
             Match m = r.Match(uri.AbsoluteUri);
             if (m.Success) Console.WriteLine(m.Result("${proto}${port}"));
             string portText = m.Groups["port"].Value.Replace(":", "");
-            result = portText.Length > 0 ? Convert.ToInt32(portText) : uri.Port;
-            return result;
+            return portText.Length > 0 ? Convert.ToInt32(portText) : uri.Port;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace TrayHost
         public bool ShowAnnouncement(Announcement announcement)
         {
             bool stopRequested = false;
-            Program.ofrm.Invoke((MethodInvoker)delegate
+            Program.notification.Invoke((MethodInvoker)delegate
             {
                 using (var form = new AnnouncementForm(announcement.title, announcement.message, announcement.allowDontShowAgain))
                 {

@@ -83,12 +83,12 @@ namespace TrayHost.Tests
         {
             var ui = new Thread(() =>
             {
-                Program.ofrm = new Notification();
-                Application.Run(Program.ofrm);
+                Program.notification = new Notification();
+                Application.Run(Program.notification);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            while (Program.ofrm == null || !Program.ofrm.IsHandleCreated)
+            while (Program.notification == null || !Program.notification.IsHandleCreated)
                 Thread.Sleep(50);
             try
             {
@@ -118,7 +118,7 @@ namespace TrayHost.Tests
             finally
             {
                 // The tray menu's Exit ends the program.
-                Program.ofrm.Invoke((MethodInvoker)(() => Program.ofrm.trayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick()));
+                Program.notification.Invoke((MethodInvoker)(() => Program.notification.trayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick()));
                 Assert.True(ui.Join(10000));
             }
         }
@@ -130,7 +130,7 @@ namespace TrayHost.Tests
 
         private static T OnUi<T>(Func<T> func)
         {
-            return (T)Program.ofrm.Invoke(func);
+            return (T)Program.notification.Invoke(func);
         }
 
         private static AnnouncementForm Popup()
