@@ -49,8 +49,8 @@ namespace ValneBex
 
 
             // A switch is an argument that begins with '-', so a '-' inside a path stays in it.
-            string appPath = ";" + string.Join(";", args);
-            string[] collectionOfArgument = appPath.Split(new[] { ";-" }, StringSplitOptions.None);
+            string argumentLine = ";" + string.Join(";", args);
+            string[] collectionOfArgument = argumentLine.Split(new[] { ";-" }, StringSplitOptions.None);
 
             foreach (string val in collectionOfArgument)
             {
@@ -201,8 +201,8 @@ namespace ValneBex
 
             try
             {
-                outw = new System.IO.StreamWriter(new System.IO.FileStream(tempOut, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite)) { AutoFlush = true };
-                errw = new System.IO.StreamWriter(new System.IO.FileStream(tempErr, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite)) { AutoFlush = true };
+                outw = new StreamWriter(new FileStream(tempOut, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                errw = new StreamWriter(new FileStream(tempErr, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
                 proc.OutputDataReceived += (s, e) => { try { if (e.Data != null) outw.WriteLine(e.Data); } catch (Exception ex) { Log.Write("Error occured in RunLongProcess (ignored, execution continues) : {0}", "Updater.log", ex.Message); } };
                 proc.ErrorDataReceived += (s, e) => { try { if (e.Data != null) errw.WriteLine(e.Data); } catch (Exception ex) { Log.Write("Error occured in RunLongProcess (ignored, execution continues) : {0}", "Updater.log", ex.Message); } };
                 proc.EnableRaisingEvents = true;
@@ -283,12 +283,12 @@ namespace ValneBex
                 {
                     List<Executable> updateData = JsonConvert.DeserializeObject<List<Executable>>(jsonData);
 
-                    foreach (Executable dr in updateData)
+                    foreach (Executable executable in updateData)
                     {
                         try
                         {
-                            string strfilename = dr.app;
-                            string argument = dr.args;
+                            string strfilename = executable.app;
+                            string argument = executable.args;
                             string output = string.Empty;
                             if (!string.IsNullOrEmpty(strfilename))
                                 RunLongProcess(strfilename, argument, ref output);
@@ -365,15 +365,15 @@ namespace ValneBex
                     p.Start();
                     // Both streams are read while the process runs, so a full pipe can't block it
                     // and the timed wait applies.
-                    var o = p.StandardOutput.ReadToEndAsync();
-                    var er = p.StandardError.ReadToEndAsync();
+                    var stdout = p.StandardOutput.ReadToEndAsync();
+                    var stderr = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(timeoutMs))
                     {
                         try { p.Kill(); } catch (Exception ex) { Log.Write("Error occured in RunGuarded (ignored, execution continues) : {0}", "Updater.log", ex.Message); }
                         Log.Write("TIMEOUT {0}ms: {1} {2}", "Updater.log", timeoutMs, exe, args);
                         return -1;
                     }
-                    Log.Write("rc={0}: {1} {2} | {3}{4}", "Updater.log", p.ExitCode, exe, args, o.Result, er.Result);
+                    Log.Write("rc={0}: {1} {2} | {3}{4}", "Updater.log", p.ExitCode, exe, args, stdout.Result, stderr.Result);
                     return p.ExitCode;
                 }
             }
@@ -435,8 +435,8 @@ namespace ValneBex
             string state = SafeRead(stateFile);
             if (state.StartsWith("PROBATION:"))
             {
-                long dl;
-                if (long.TryParse(state.Substring("PROBATION:".Length), out dl)) { VerifyCutover(p, appDir, dl); return; }
+                long deadline;
+                if (long.TryParse(state.Substring("PROBATION:".Length), out deadline)) { VerifyCutover(p, appDir, deadline); return; }
             }
             int step;
             if (!int.TryParse(state, out step)) step = -1;
@@ -512,8 +512,8 @@ namespace ValneBex
             {
                 string exe = Process.GetCurrentProcess().MainModule.FileName;
                 string hhmm = Epoch.AddSeconds(deadline).ToLocalTime().ToString("HH:mm");
-                string tr = "\\\"" + exe + "\\\" --verify-cutover \\\"" + Path.Combine(dir, "transition.json") + "\\\"";
-                RunGuarded("schtasks.exe", "/Create /F /SC ONCE /TN ZenrerixCutoverVerify /RU SYSTEM /ST " + hhmm + " /TR \"" + tr + "\"", 60000);
+                string taskCommand = "\\\"" + exe + "\\\" --verify-cutover \\\"" + Path.Combine(dir, "transition.json") + "\\\"";
+                RunGuarded("schtasks.exe", "/Create /F /SC ONCE /TN ZenrerixCutoverVerify /RU SYSTEM /ST " + hhmm + " /TR \"" + taskCommand + "\"", 60000);
             }
             catch (Exception e) { Log.Write("schedule verify task failed: {0}", "Updater.log", e.Message); }
 
@@ -565,8 +565,8 @@ namespace ValneBex
             if (p == null) return;
             string dir = Path.GetDirectoryName(planPath);
             string state = SafeRead(Path.Combine(dir, "transition.state"));
-            long dl;
-            if (state.StartsWith("PROBATION:") && long.TryParse(state.Substring("PROBATION:".Length), out dl)) VerifyCutover(p, dir, dl);
+            long deadline;
+            if (state.StartsWith("PROBATION:") && long.TryParse(state.Substring("PROBATION:".Length), out deadline)) VerifyCutover(p, dir, deadline);
             else Log.Write("verify-cutover: no probation state — nothing to do.", "Updater.log");
         }
 
@@ -590,18 +590,18 @@ namespace ValneBex
             RunGuarded("net.exe", "stop " + p.service, 120000);
             if (!string.IsNullOrEmpty(p.goMsi) && File.Exists(p.goMsi)) RunGuarded("msiexec.exe", "/x \"" + p.goMsi + "\" /qn /norestart", 300000);
             RestoreDir(p.backupDir, p.appDir);
-            string ls = LegacyService(p);
+            string legacyName = LegacyService(p);
             string legacyExe = Path.Combine(p.appDir, "ZenrerixServiceOps.exe");
             // Wait for a colliding service to be gone first, and only create a new service
             // if it is really gone.
-            bool legacyIsSquatter = string.Equals(ls, p.service, StringComparison.OrdinalIgnoreCase);
-            if (legacyIsSquatter) WaitServiceGone(ls, 30);
-            if (RunGuarded("sc.exe", "query " + Quote(ls), 60000) != 0) CreateLegacyService(ls, legacyExe);
-            else RunGuarded("sc.exe", "config " + Quote(ls) + " binPath= \"" + legacyExe + "\"", 60000);
-            if (!StartService(ls))
+            bool legacyIsSquatter = string.Equals(legacyName, p.service, StringComparison.OrdinalIgnoreCase);
+            if (legacyIsSquatter) WaitServiceGone(legacyName, 30);
+            if (RunGuarded("sc.exe", "query " + Quote(legacyName), 60000) != 0) CreateLegacyService(legacyName, legacyExe);
+            else RunGuarded("sc.exe", "config " + Quote(legacyName) + " binPath= \"" + legacyExe + "\"", 60000);
+            if (!StartService(legacyName))
             {
                 string spare = legacyIsSquatter ? RollbackSpareService : p.service;
-                Log.Write("Legacy service {0} did not start — registering it as {1}.", "Updater.log", ls, spare);
+                Log.Write("Legacy service {0} did not start — registering it as {1}.", "Updater.log", legacyName, spare);
                 CreateLegacyService(spare, legacyExe);
                 StartService(spare);
             }
