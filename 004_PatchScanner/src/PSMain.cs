@@ -157,7 +157,6 @@ namespace PatchScanner
             {
                 Logger.WritePatchLog("Patchscan.log", level, "UpdatePatchList Started.");
                 var xmlHelper = new XMLHelper();
-                var xmllisttoscan = new List<string>();
                 xmlHelper.initFileList(dirs);
                 allfiles = xmlHelper.getallfilesList();
                 // Grouping by file name without extension keeps only the first file for each
@@ -174,9 +173,7 @@ namespace PatchScanner
                 return false;
             }
 
-            var retstatus = true;
-
-            return retstatus;
+            return true;
         }
 
         public bool UpdatePatchList(string xmlrootdir)
@@ -186,7 +183,6 @@ namespace PatchScanner
                 Logger.WritePatchLog("Patchscan.log", level, "UpdatePatchList Started.");
                 XMLRootDir = xmlrootdir;
                 var xmlHelper = new XMLHelper();
-                var xmllisttoscan = new List<string>();
                 xmlHelper.initFileList(XMLRootDir);
                 allfiles = xmlHelper.getallfilesList();
                 patchfiles = xmlHelper.getpatchfilesList().GroupBy(g => Path.GetFileNameWithoutExtension(g.fileName)).Select(
@@ -201,16 +197,13 @@ namespace PatchScanner
                 return false;
             }
 
-            var retstatus = true;
-
-            return retstatus;
+            return true;
         }
 
         public bool ScanSingleFile(string xmlfilepath)
         {
             XMLRootDir = Path.GetDirectoryName(xmlfilepath);
             var xmlHelper = new XMLHelper();
-            var xmllisttoscan = new List<string>();
             xmlHelper.initFileList(XMLRootDir);
             allfiles = xmlHelper.getallfilesList();
             patchfiles = xmlHelper.getpatchfilesList();
@@ -290,9 +283,8 @@ namespace PatchScanner
                     {
                         patchdata.Add(new clsPatchData() {patchUuid = key});
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var msg = ex.Message;
                     }
                 }
 
@@ -306,9 +298,8 @@ namespace PatchScanner
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
             }
 
             return patchdata;
@@ -342,9 +333,8 @@ namespace PatchScanner
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var msg = ex.Message;
                     }
                 }
 
@@ -364,15 +354,13 @@ namespace PatchScanner
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var msg = ex.Message;
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
             }
 
             return handlerdata;
@@ -478,7 +466,7 @@ namespace PatchScanner
                 // One slot holds totalfiles/200 files, with a floor of 10. For example, 4000 files
                 // give 20 per slot, so the loop pauses every 20 files; 150 files give 0, which
                 // becomes 10.
-                processFilesInSlot = (int) totalfiles/200;
+                processFilesInSlot = totalfiles / 200;
                 if (processFilesInSlot == 0)
                 {
                     processFilesInSlot = 10;
@@ -560,8 +548,7 @@ namespace PatchScanner
 
                 var up = new UpdatePackage();
 
-                var ret = true;
-                ret = CheckAndInsert(logger, patchloggerfile, filename);
+                var ret = CheckAndInsert(logger, patchloggerfile, filename);
 
                 if (ret && CheckDefinitionTimeStamp(logger, patch))
                 {
@@ -630,10 +617,6 @@ namespace PatchScanner
                             {
                                 up.patchStatus = GetPatchStatus(logger, up, patch.sub_kbids, up.patchStatus, cbs);
                             }
-                        }
-                        else
-                        {
-
                         }
                         // These overrides run after rule evaluation. Each installed signal (CBS,
                         // registry, product version) forces Installed whatever the rules said.
@@ -834,16 +817,10 @@ namespace PatchScanner
                 }
                 else
                 {
-                    bool retpatchstatus = true;
-                    if (retpatchstatus)
-                    {
-                        if (result.Installable)
-                            ret = PatchStatus.Ready;
-                        else
-                            ret = PatchStatus.NotReady;
-                    }
-                    else
+                    if (result.Installable)
                         ret = PatchStatus.Ready;
+                    else
+                        ret = PatchStatus.NotReady;
                 }
             }
             else if (result.NotReady)
@@ -1141,7 +1118,6 @@ namespace PatchScanner
             }
             
             var notready = false;
-            var isbundled = false;
             var xbundled = true;
             if (upd.nodeRelationships != null)
             {
@@ -1589,12 +1565,12 @@ namespace PatchScanner
                     arresult.Operator = BAROperator.NONE;
                     isinstallable = ProcessIsInstalled(childnode, patchloggerfile, ref arresult);
                     Logger.WritePatchLog(patchloggerfile, level, "Completed IsInstallable for file : " + Path.GetFileName(childnode.BaseURI) + " result : " + JsonConvert.SerializeObject(arresult));
-                    result.Installable = isinstallable == 1 ? true : false;
+                    result.Installable = isinstallable == 1;
                     
 
                 }
             }
-            result.Installed = isinstalled == 1 ? true : false;
+            result.Installed = isinstalled == 1;
             return result;
         }
 
@@ -1651,7 +1627,7 @@ namespace PatchScanner
                 }
                 else if (childnode.Name.Contains("bar:"))
                 {
-                    VerifyBasicApplicabiltyRule(childnode, patchloggerfile, ref result);
+                    VerifyBasicApplicabilityRule(childnode, patchloggerfile, ref result);
                 }
                 else if (childnode.Name.Contains("cbsar:"))
                 {
@@ -1768,7 +1744,7 @@ namespace PatchScanner
             return ret;
         }
 
-        private void VerifyBasicApplicabiltyRule(XmlNode xnode, string patchloggerfile, ref ARResult arresult)
+        private void VerifyBasicApplicabilityRule(XmlNode xnode, string patchloggerfile, ref ARResult arresult)
         {
             Logger.WritePatchLog(patchloggerfile, level,
                                          "Processing BasicApplicabiltyRule for file : " + Path.GetFileName(xnode.BaseURI));
@@ -1798,8 +1774,8 @@ namespace PatchScanner
                     regsz.Compare(patchloggerfile, level, xnode, ref arresult);
                     break;
                 case "RegExpandSz":
-                    var regExZz = new RegExpandSz(xnode);
-                    regExZz.Compare(patchloggerfile, level, xnode, ref arresult);
+                    var regExpandSz = new RegExpandSz(xnode);
+                    regExpandSz.Compare(patchloggerfile, level, xnode, ref arresult);
                     break;
                 case "RegKeyExists":
                     var regkeyExists = new RegKeyExist(xnode);
@@ -2158,7 +2134,6 @@ namespace PatchScanner
                 if (nodes.Count > 0)
                 {
                     var rowentry = nodes[0];
-                    XmlNodeList childnodes = rowentry.ChildNodes;
                     foreach (XmlNode node in rowentry.ChildNodes)
                     {
                         if (node.LocalName == columnname)
@@ -2370,11 +2345,11 @@ namespace PatchScanner
                 string productKeyPath = $@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Update\TargetingInfo\Installed\{updatePackage.ProductName}";
 
                 // Read the Version value from that key
-                var tempinstalledversion = Convert.ToString(RegUtil.GetRegValue(productKeyPath, "Version"));
+                var installedVersion = Convert.ToString(RegUtil.GetRegValue(productKeyPath, "Version"));
                 var productName = (updatePackage.ProductName ?? string.Empty).Trim();
                 logger.Info($"Product name found in xml '{productName}' (raw '{updatePackage.ProductName}')");
 
-                if (string.IsNullOrWhiteSpace(tempinstalledversion))
+                if (string.IsNullOrWhiteSpace(installedVersion))
                 {
                     logger.Info($"No installed version found at {productKeyPath} for KB{kbid}");
                     return false;
@@ -2383,7 +2358,7 @@ namespace PatchScanner
                 // new Version throws on an empty or malformed ReleaseVersion or registry string.
                 // The catch below then reports the update as not installed.
                 var xmlVersion = new Version(updatePackage.ReleaseVersion);
-                var regVersion = new Version(tempinstalledversion);
+                var regVersion = new Version(installedVersion);
 
                 // Any product name containing Client.OS or Server.OS gets the OS rule:
                 // Major.Minor.Build must match exactly, and only the revision may be newer.
@@ -2397,12 +2372,12 @@ namespace PatchScanner
                     // Clamping Build to 0 and dropping the revision makes "10.0" and "10.0.0"
                     // compare equal. For example, xml 10.0.19041.3000 and reg 10.0.19041.3086 both
                     // reduce to 10.0.19041, so the check goes on to compare revisions.
-                    var dummy = new Version(xmlVersion.Major, xmlVersion.Minor, Math.Max(xmlVersion.Build, 0));
-                    var temp = new Version(regVersion.Major, regVersion.Minor, Math.Max(regVersion.Build, 0));
+                    var xmlBuild = new Version(xmlVersion.Major, xmlVersion.Minor, Math.Max(xmlVersion.Build, 0));
+                    var regBuild = new Version(regVersion.Major, regVersion.Minor, Math.Max(regVersion.Build, 0));
 
-                    if (temp != dummy)
+                    if (regBuild != xmlBuild)
                     {
-                        logger.Info($"Major.Minor.Build mismatch for OS patch xml {dummy} reg {temp} - marking as not installed for KB{kbid}");
+                        logger.Info($"Major.Minor.Build mismatch for OS patch xml {xmlBuild} reg {regBuild} - marking as not installed for KB{kbid}");
                         return false;
                     }
 
@@ -2411,7 +2386,7 @@ namespace PatchScanner
                     // installed = true, while reg 10.0.19041 against xml 10.0.19041.3000 gives
                     // false.
                     var installed = regVersion >= xmlVersion;
-                    logger.Info($"Major.Minor.Build matched ({dummy}); revision check xml {xmlVersion} reg {regVersion} result {installed} for KB{kbid}");
+                    logger.Info($"Major.Minor.Build matched ({xmlBuild}); revision check xml {xmlVersion} reg {regVersion} result {installed} for KB{kbid}");
                     return installed;
                 }
 
