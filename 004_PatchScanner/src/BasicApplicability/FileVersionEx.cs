@@ -71,7 +71,7 @@ namespace PatchScanner.BasicApplicability
 			// fileversioninfo null, and Compare then records a fail.
 			try
 			{
-				string s = Environment.GetFolderPath((Environment.SpecialFolder)Convert.ToInt32(this.Csidl));
+				string appfolder = Environment.GetFolderPath((Environment.SpecialFolder)Convert.ToInt32(this.Csidl));
 				// Path.Combine discards the folder when the second part starts with a backslash,
 				// so the leading one must be trimmed; for example "\App\x.dll" becomes
 				// "App\x.dll".
@@ -79,11 +79,10 @@ namespace PatchScanner.BasicApplicability
 					this.apppath = apppath.Substring(1);
 				if (apppath.EndsWith(@"\"))
 					this.apppath = apppath.Substring(0, apppath.Length - 1);
-				this.fileversioninfo = FileVersionInfo.GetVersionInfo(Path.Combine(s, this.apppath));
+				this.fileversioninfo = FileVersionInfo.GetVersionInfo(Path.Combine(appfolder, this.apppath));
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				string error = e.Message;
 			}
 		}
 

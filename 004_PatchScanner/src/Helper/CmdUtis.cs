@@ -21,27 +21,27 @@ namespace PatchScanner.Helper
             {
                 //Set the Arguments needed to execute the command in CMD
                 string sCmdPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "CMD.exe");
-                //$' Constuct a new process object.
-                var loProcessStartInfo = new System.Diagnostics.Process();
-                //$' Set the start arguments
-                loProcessStartInfo.StartInfo.Verb = "runas";
-                loProcessStartInfo.StartInfo.CreateNoWindow = true;
-                loProcessStartInfo.StartInfo.UseShellExecute = false;
-                loProcessStartInfo.StartInfo.RedirectStandardOutput = true;
-                // $' Pass the filename of the command line 
-                loProcessStartInfo.StartInfo.FileName = sCmdPath;
-                loProcessStartInfo.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                // Construct a new process object.
+                var process = new System.Diagnostics.Process();
+                // Set the start arguments
+                process.StartInfo.Verb = "runas";
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardOutput = true;
+                // Pass the filename of the command line 
+                process.StartInfo.FileName = sCmdPath;
+                process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                 // The command text is appended as it is, so cmd parses any quoting and operators
                 // inside it.
-                loProcessStartInfo.StartInfo.Arguments = " /C " + cmdexec;
-                // $' Execute the process
-                loProcessStartInfo.Start();
-                // $' Get the output.
-                sOutPut = loProcessStartInfo.StandardOutput.ReadToEnd();
-                // $' Free resources associated with this Process object.
-                if (loProcessStartInfo != null)
+                process.StartInfo.Arguments = " /C " + cmdexec;
+                // Execute the process
+                process.Start();
+                // Get the output.
+                sOutPut = process.StandardOutput.ReadToEnd();
+                // Free resources associated with this Process object.
+                if (process != null)
                 {
-                    loProcessStartInfo.Dispose();
+                    process.Dispose();
                 }
             }
             catch (System.Exception ex)
@@ -61,24 +61,24 @@ namespace PatchScanner.Helper
             try
             {
                 string sCmdPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "CMD.exe");
-                //$' Constuct a new process object.
-                var loProcessStartInfo = new System.Diagnostics.Process();
-                //$' Set the start arguments
-                loProcessStartInfo.StartInfo.Verb = "runas";
-                loProcessStartInfo.StartInfo.CreateNoWindow = true;
-                loProcessStartInfo.StartInfo.UseShellExecute = false;
-                loProcessStartInfo.StartInfo.RedirectStandardOutput = true;
-                // $' Pass the filename of the command line 
-                loProcessStartInfo.StartInfo.FileName = sCmdPath;
-                loProcessStartInfo.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                loProcessStartInfo.StartInfo.Arguments = string.Format(" /C " + cmdexec);
-                // $' Execute the process
-                loProcessStartInfo.Start();
-                // $' Get the output.
-                cmdOutput = loProcessStartInfo.StandardOutput.ReadToEnd();
-                if (loProcessStartInfo != null)
+                // Construct a new process object.
+                var process = new System.Diagnostics.Process();
+                // Set the start arguments
+                process.StartInfo.Verb = "runas";
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardOutput = true;
+                // Pass the filename of the command line 
+                process.StartInfo.FileName = sCmdPath;
+                process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                process.StartInfo.Arguments = " /C " + cmdexec;
+                // Execute the process
+                process.Start();
+                // Get the output.
+                cmdOutput = process.StandardOutput.ReadToEnd();
+                if (process != null)
                 {
-                    loProcessStartInfo.Dispose();
+                    process.Dispose();
                 }
                 // Lines split on '\n' keep their trailing '\r'. The value side is trimmed, but the
                 // key side is not.
@@ -100,9 +100,9 @@ namespace PatchScanner.Helper
                                 // colons, such as a time, is kept whole.
                                 systemInfo[item.Substring(0, item.IndexOf(':'))] = item.Substring(item.IndexOf(':') + 1).Trim();
                             }
-                            catch (System.Exception sex)
+                            catch (System.Exception ex)
                             {
-                                Logger.WritePatchLog("Patchscan.log", 1, "Error occured in RefreshSystemInfo (ignored, execution continues) : " + sex.Message);
+                                Logger.WritePatchLog("Patchscan.log", 1, "Error occured in RefreshSystemInfo (ignored, execution continues) : " + ex.Message);
                             }
                         }
                     }
@@ -117,9 +117,9 @@ namespace PatchScanner.Helper
                             // makes Substring throw, and the line is just logged and skipped.
                             systemInfo[item.Substring(0, item.IndexOf(':'))] = item.Substring(item.IndexOf(':') + 1).Trim();
                         }
-                        catch (System.Exception sex)
+                        catch (System.Exception ex)
                         {
-                            Logger.WritePatchLog("Patchscan.log", 1, "Error occured in RefreshSystemInfo (ignored, execution continues) : " + sex.Message);
+                            Logger.WritePatchLog("Patchscan.log", 1, "Error occured in RefreshSystemInfo (ignored, execution continues) : " + ex.Message);
                         }
                     }
                 }

@@ -120,21 +120,21 @@ namespace PatchScanner.Helper
 							arresult.AppRuleResult.Add(0);
 						break;
 					case "GreaterThan":
-						result = Convert.ToInt32(regval) > Convert.ToInt32(this.Data);
+						result = regval > Convert.ToInt32(this.Data);
 						if (result)
 							arresult.AppRuleResult.Add(1);
 						else
 							arresult.AppRuleResult.Add(0);
 						break;
 					case "GreaterThanOrEqualTo":
-						result = (Convert.ToInt32(regval) >= Convert.ToInt32(this.Data));
+						result = (regval >= Convert.ToInt32(this.Data));
 						if (result)
 							arresult.AppRuleResult.Add(1);
 						else
 							arresult.AppRuleResult.Add(0);
 						break;
 					case "LessThan":
-						result = Convert.ToInt32(regval) < Convert.ToInt32(this.Data);
+						result = regval < Convert.ToInt32(this.Data);
 
 						if (result)
 							arresult.AppRuleResult.Add(1);
@@ -142,7 +142,7 @@ namespace PatchScanner.Helper
 							arresult.AppRuleResult.Add(0);
 						break;
 					case "LessThanOrEqualTo":
-						result = (Convert.ToInt32(regval) <= Convert.ToInt32(this.Data));
+						result = (regval <= Convert.ToInt32(this.Data));
 						if (result)
 							arresult.AppRuleResult.Add(1);
 						else

@@ -154,11 +154,11 @@ namespace PatchScanner.Helper
 		/// </summary>
 		public void IteratingCompare(string patchloggerfile, int level, XmlNode xnode, ref ARResult arresult)
 		{
-			string temp = this.Key;
+			string baseKey = this.Key;
 			string[] subkeys = RegUtil.GetSubKeys(Key);
 			foreach (string sk in subkeys)
 			{
-				this.Key = temp + @"\" + sk;
+				this.Key = baseKey + @"\" + sk;
 				Compare(patchloggerfile, level, xnode, ref arresult);
 			}
 		}

@@ -116,9 +116,8 @@ namespace PatchScanner.Helper
                     RegistryKey regKey = localkey.OpenSubKey(rpath);
                     if (regKey != null) bret = true;
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string errmsg = exc.Message;
                 }
             }
             return bret;
@@ -152,9 +151,8 @@ namespace PatchScanner.Helper
                         }
                     }
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string errmsg = exc.Message;
                 }
             }
             return bret;
@@ -211,7 +209,6 @@ namespace PatchScanner.Helper
             // There is no null check on localkey here, unlike the other methods. OpenBaseKey does
             // not return null for a valid hive, so the subkey check below is what matters.
             RegistryKey regKey = localkey.OpenSubKey(rpath);
-            string resultdata = null;
             if (regKey != null)
             {
                 allvalues(regKey, ref retResults, keyfilter, valuefilter);
@@ -236,9 +233,8 @@ namespace PatchScanner.Helper
                         if (regKeyVals != null && regKeyVals.Count > 0)
                             dict.Add(rk.Name, regKeyVals);
                     }
-                    catch (Exception exc)
+                    catch (Exception)
                     {
-                        string errmsg = exc.Message;
                         // Runs again after a failure, most often a duplicate name in dict.Add.
                         // When the key is already present, this second Add throws as well and the
                         // outer catch ends the branch.
@@ -247,8 +243,6 @@ namespace PatchScanner.Helper
                 }
 
                 string[] subKeys = rk.GetSubKeyNames();
-                List<string> keyitems = rk.Name.Split('\\').ToList();
-                string lastkey = keyitems[keyitems.Count - 1];
                 foreach (string sk in subKeys)
                 {
                     // A subkey that can't be opened is skipped and the walk goes on with its
@@ -270,12 +264,12 @@ namespace PatchScanner.Helper
                             }
                         }
                     }
-                    catch (Exception exc1)
-                    { string errmsg = exc1.Message; }
+                    catch (Exception)
+                    { }
                 }
             }
-            catch (Exception exc)
-            { string errmsg = exc.Message; }
+            catch (Exception)
+            { }
         }
 
         /// <summary>
@@ -337,7 +331,6 @@ namespace PatchScanner.Helper
                 {
                     if (destkey != null)
                     {
-                        object val = regKey.GetValue(destkey);
                         retResults.Add(IterateNode(regKey, regclass, destkey, props, scanprops));
                     }
                     else
@@ -404,9 +397,8 @@ namespace PatchScanner.Helper
                         }
                     }
                 }
-                catch (Exception exc)
+                catch (Exception)
                 {
-                    string errmesg = exc.Message;
                 }
             }
             return dictKeys;

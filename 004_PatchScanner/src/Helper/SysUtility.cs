@@ -24,8 +24,7 @@ namespace PatchScanner.Helper
         public static string GetOSName()
         {
             // Throws if the query returns no rows; there is no catch here, unlike GetUUID.
-            string os_name = WMIUtil.RunQuery("SELECT * FROM Win32_OperatingSystem")[0]["Caption"].ToString();
-            return os_name;
+            return WMIUtil.RunQuery("SELECT * FROM Win32_OperatingSystem")[0]["Caption"].ToString();
         }
 
         public static string GetOSPlatform()
@@ -372,8 +371,7 @@ namespace PatchScanner.Helper
         {
             // The cast binds to TotalSeconds before the multiply, so the result is whole seconds
             // times 1000. Sub-second precision is lost.
-            Int64 retval = (Int64)(dt.ToUniversalTime().Subtract(new System.DateTime(1970, 1, 1))).TotalSeconds * (Int64)1000;
-            return retval;
+            return (Int64)(dt.ToUniversalTime().Subtract(new System.DateTime(1970, 1, 1))).TotalSeconds * 1000;
         }
 
         /// <summary>
@@ -383,15 +381,11 @@ namespace PatchScanner.Helper
         /// <returns>epoch time millis</returns>
         public static Int64 GetMillis(string datestring)
         {
-            // dtstring is built but never used. Only the DDMMYYYY digits feed the DateTime below,
-            // and the time is always 23:59:59 local. Example: "31122020" -> 31 Dec 2020 23:59:59
-            // local, converted to UTC.
-            string dtstring = datestring.Substring(0, 2) + "-" + datestring.Substring(2, 2) + "-" + datestring.Substring(4, 4);
-            if (!(datestring.Length > 8)) dtstring += " 23:59:59";
+            // Only the DDMMYYYY digits feed the DateTime below, and the time is always 23:59:59
+            // local. Example: "31122020" -> 31 Dec 2020 23:59:59 local, converted to UTC.
             System.DateTime dts = new System.DateTime(Convert.ToInt32(datestring.Substring(4, 4)),
                 Convert.ToInt32(datestring.Substring(2, 2)), Convert.ToInt32(datestring.Substring(0, 2)), 23, 59, 59);
-            Int64 retval = (Int64)(dts.ToUniversalTime().Subtract(new System.DateTime(1970, 1, 1))).TotalSeconds * (Int64)1000;
-            return retval;
+            return (Int64)(dts.ToUniversalTime().Subtract(new System.DateTime(1970, 1, 1))).TotalSeconds * 1000;
         }
 
         public static Int64 GetCBSInstalledState(log4net.ILog logger, string kbid)
