@@ -45,17 +45,17 @@ namespace PatchScanner.Helper
 
 		public void Compare(string patchloggerfile, int level, XmlNode xnode, ref ARResult arresult)
 		{
-			string regverison = Convert.ToString(RegUtil.GetRegValue(Key + @"\" + this.Name, "Version"));
+			string regVersion = Convert.ToString(RegUtil.GetRegValue(Key + @"\" + this.Name, "Version"));
 			bool result = false;
-			if (string.IsNullOrEmpty(regverison))
+			if (string.IsNullOrEmpty(regVersion))
 			{
-				regverison = "0.0.0.0";
+				regVersion = "0.0.0.0";
 			}
-			Version setversion = new Version(regverison);
+			Version setversion = new Version(regVersion);
 			// Throws if the Version attribute is missing or malformed; there is no catch in this
 			// method.
 			Version checkversion = new Version(Version);
-			string log = "Comparison : " + Comparison + " Check : " + Version + " actual : " + regverison + " ";
+			string log = "Comparison : " + Comparison + " Check : " + Version + " actual : " + regVersion + " ";
 			switch (this.Comparison.ToUpperInvariant())
 			{
 				case "GREATERTHAN":
